@@ -9,7 +9,9 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
     }
 }
 
@@ -27,6 +29,53 @@ namespace CodexUsageViewer
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "CodexUsageViewer",
             "settings.json");
+
+        /// <summary>
+        /// Keys the file lacks keep their defaults, so older files still load. A value of the wrong
+        /// kind, or an interval outside the dialog's 30 to 300 seconds, falls back to its default and
+        /// is named in error; an unreadable file gives all defaults.
+        /// </summary>
+        public static AppSettings Load(out string? error, string? path = null)
+        {
+            error = null;
+            path ??= SettingsPath;
+            if (!File.Exists(path)) return new AppSettings();
+            Dictionary<string, System.Text.Json.JsonElement> values;
+            try
+            {
+                values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(File.ReadAllText(path)) ?? [];
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            {
+                error = $"設定ファイルを読み込めないため、既定の設定を使用します：{exception.Message}";
+                return new AppSettings();
+            }
+            var defaults = new AppSettings();
+            var invalid = new List<string>();
+            T Read<T>(string name, T fallback, Func<T, bool>? valid = null)
+            {
+                if (!values.TryGetValue(name, out var value)) return fallback;
+                try
+                {
+                    if (System.Text.Json.JsonSerializer.Deserialize<T>(value.GetRawText()) is { } read && (valid is null || valid(read))) return read;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                }
+                invalid.Add(name);
+                return fallback;
+            }
+            var settings = new AppSettings
+            {
+                CodexExecutablePath = Read(nameof(CodexExecutablePath), defaults.CodexExecutablePath),
+                RefreshIntervalSeconds = Read(nameof(RefreshIntervalSeconds), defaults.RefreshIntervalSeconds, seconds => seconds is >= 30 and <= 300),
+                Theme = Read(nameof(Theme), defaults.Theme),
+                NotifyFiveHourReset = Read(nameof(NotifyFiveHourReset), defaults.NotifyFiveHourReset),
+                NotifyWeeklyReset = Read(nameof(NotifyWeeklyReset), defaults.NotifyWeeklyReset),
+            };
+            if (invalid.Count > 0) error = $"設定ファイルの次の値が不正なため、既定値を使用します：{string.Join("、", invalid)}";
+            return settings;
+        }
 
         public void Save(string? path = null)
         {
@@ -438,7 +487,27 @@ namespace CodexUsageViewer
                 {
                     using var bitmap = RenderBitmap(text, remaining, size);
                     using var image = new MemoryStream();
-                    bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+                    // Each image is a 32-bit DIB, which Windows and Mono both read: the header gives
+                    // twice the height because the colour rows are followed by the 1-bit AND mask.
+                    // Rows run bottom-up and each mask row is padded to 4 bytes.
+                    var maskStride = (size + 31) / 32 * 4;
+                    using (var dib = new BinaryWriter(image, Encoding.UTF8, true))
+                    {
+                        // BITMAPINFOHEADER: size, width, height, 1 plane, 32 bits, no compression,
+                        // image size, then 16 bytes of zeros for resolution and palette.
+                        dib.Write(40);
+                        dib.Write(size);
+                        dib.Write(size * 2);
+                        dib.Write((ushort)1);
+                        dib.Write((ushort)32);
+                        dib.Write(0);
+                        dib.Write(size * size * 4 + maskStride * size);
+                        dib.Write(new byte[16]);
+                        for (var y = size - 1; y >= 0; y--)
+                            for (var x = 0; x < size; x++)
+                                dib.Write(bitmap.GetPixel(x, y).ToArgb());
+                        dib.Write(new byte[maskStride * size]);
+                    }
                     images.Add(image.ToArray());
                 }
                 // These write the ICO header: reserved 0, type 1 for icon, then the image count.
@@ -462,8 +531,8 @@ namespace CodexUsageViewer
                     writer.Write(offset);
                     offset += images[index].Length;
                 }
-                // The PNG payloads must be written in the same order as the directory entries, or
-                // the offsets would point at the wrong images.
+                // The DIB images must be written in the same order as the directory entries, or the
+                // offsets would point at the wrong images.
                 foreach (var image in images) writer.Write(image);
             }
             stream.Position = 0;

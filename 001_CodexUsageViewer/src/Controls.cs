@@ -101,6 +101,10 @@ internal sealed class ThemedInputBorder : Panel {
         Invalidate();
     }
 
+    // Control.DeviceDpi (.NET 4.7) is missing from Mono's Windows Forms; the screen's Graphics
+    // gives the DPI on both, without creating a handle.
+    private new int DeviceDpi { get { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; } }
+
     protected override void OnLayout(LayoutEventArgs e) {
         base.OnLayout(e);
         // OnLayout can run from the base constructor, before _editor is assigned, so layout is

@@ -333,6 +333,11 @@ static class PreviewRenderer
         form.Update();
         using var bitmap = new Bitmap(form.Width, form.Height);
         form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+        // Mono's DrawToBitmap paints the control alone, without its children, so there they are
+        // painted on top, parents first.
+        if (Type.GetType("Mono.Runtime") is not null)
+            foreach (var child in form.Descendants().Where(child => child.Visible))
+                child.DrawToBitmap(bitmap, new Rectangle(child.PointToScreen(Point.Empty) - (Size)form.PointToScreen(Point.Empty), child.Size));
         bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         form.Hide();
     }
