@@ -42,4 +42,11 @@ public sealed class CodexAppServerSourceTests
     [Fact]
     public async Task MissingExecutableIsUnavailable()
         => await Assert.ThrowsAsync<UsageUnavailableException>(() => ReadAsync(CodexAccount.Usage(25, FiveHourReset, 40, WeeklyReset), "/nonexistent/codex"));
+
+    [Fact]
+    public async Task ChildThatExitsIsUnavailable()
+    {
+        var error = await Assert.ThrowsAsync<UsageUnavailableException>(() => ReadAsync(CodexAccount.Usage(25, FiveHourReset, 40, WeeklyReset), "/bin/true"));
+        Assert.StartsWith("Codex CLIが終了しました。", error.Message);
+    }
 }
