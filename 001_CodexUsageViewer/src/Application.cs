@@ -57,7 +57,7 @@ namespace CodexUsageViewer
                 if (!values.TryGetValue(name, out var value)) return fallback;
                 try
                 {
-                    if (System.Text.Json.JsonSerializer.Deserialize<T>(value.GetRawText()) is { } read && (valid is null || valid(read))) return read;
+                    if (System.Text.Json.JsonSerializer.Deserialize<T>(value) is { } read && (valid is null || valid(read))) return read;
                 }
                 catch (System.Text.Json.JsonException)
                 {

@@ -75,10 +75,11 @@ internal sealed class NativeTrayIcon : IDisposable
             if (value)
             {
                 Registered = Notify(NimAdd, CreateData(NifMessage | NifIcon | NifTip | NifShowTip));
+                if (!Registered) return;
                 // Version 4 sends the popup messages and the cursor position with each callback.
                 var version = CreateData(0);
                 version.VersionOrTimeout = NotifyIconVersion4;
-                if (Registered) Notify(NimSetVersion, version);
+                Notify(NimSetVersion, version);
             }
             else if (Registered)
             {

@@ -17,6 +17,7 @@ internal class UsagePopupForm : ThemedForm
     private readonly Label _weeklySummary = new();
     private readonly Label _weeklyReset = new();
     private TrayPresentation? _presentation;
+    private ThemeMode? _theme;
 
     public UsagePopupForm(bool verification)
     {
@@ -59,7 +60,8 @@ internal class UsagePopupForm : ThemedForm
     }
 
     /// <summary>
-    /// Only texts and colours change, so a window the user has placed stays where it is.
+    /// Only texts and colours change, so a window the user has placed stays where it is. The tray
+    /// calls this every second, so the whole theme is applied again only when it changes.
     /// </summary>
     internal void SetPresentation(TrayPresentation presentation, ThemeMode theme)
     {
@@ -68,6 +70,12 @@ internal class UsagePopupForm : ThemedForm
         _fiveHourReset.Text = presentation.FiveHourReset;
         _weeklySummary.Text = presentation.WeeklySummary;
         _weeklyReset.Text = presentation.WeeklyReset;
+        if (theme == _theme)
+        {
+            OnPaletteChanged();
+            return;
+        }
+        _theme = theme;
         SetTheme(theme);
     }
 
