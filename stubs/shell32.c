@@ -3,14 +3,22 @@
  * program imports. Shell_NotifyIconW accepts every icon and prints to stderr, as UTF-8, what a
  * person would see: the tooltip whenever it changes and each balloon's title and text.
  * Shell_NotifyIconGetRect gives a fixed square where the stand-in's taskbar would be, at the
- * bottom right of a 1280x1024 screen. Built as libshell32.so beside the program (Mono finds it
- * there for shell32.dll); never built on Windows.
+ * bottom right of a 1280x1024 screen. When the icon is added with a callback message, one thread
+ * reads lines from the program's standard input, each a person's gesture on the icon: hover, leave,
+ * click or menu (a right click). Like the shell, it posts the callback message, as
+ * NOTIFYICON_VERSION_4 gives it, through Mono's Windows Forms (System.Windows.Forms.XplatUI),
+ * after moving the pointer into the icon's square (to the middle of the screen for leave); another
+ * word gets a hint on stderr. The thread never holds the program back at exit, and ends with the
+ * input. Built as libshell32.so beside the program (Mono finds it there for shell32.dll); never
+ * built on Windows.
  */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <unistd.h>
 
-enum { NIM_ADD = 0, NIM_MODIFY = 1, NIF_TIP = 0x04, NIF_INFO = 0x10 };
+enum { NIM_ADD = 0, NIM_MODIFY = 1, NIF_MESSAGE = 0x01, NIF_TIP = 0x04, NIF_INFO = 0x10 };
 
 typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } guid;
 
@@ -33,7 +41,21 @@ typedef struct {
 typedef struct { uint32_t size; void *window; uint32_t id; guid item; } notify_icon_identifier;
 typedef struct { int32_t left, top, right, bottom; } rect;
 
+typedef struct mono_object mono_object;
+extern void *mono_get_root_domain(void);
+extern void *mono_thread_attach(void *domain);
+extern void mono_thread_set_manage_callback(void *thread, int (*wait_for_it)(void *thread));
+extern void *mono_threads_enter_gc_safe_region(void **stack);
+extern void mono_threads_exit_gc_safe_region(void *cookie, void **stack);
+extern void *mono_image_loaded(const char *name);
+extern void *mono_class_from_name(void *image, const char *name_space, const char *name);
+extern void *mono_class_get_method_from_name(void *klass, const char *name, int parameter_count);
+extern mono_object *mono_runtime_invoke(void *method, void *target, void **parameters, mono_object **exception);
+
+static const rect icon_square = { 1240, 984, 1264, 1008 };
 static uint16_t last_tip[128];
+static void *icon_window;
+static uint32_t icon_id, icon_message;
 
 static void print_utf16(const char *label, const uint16_t *text, size_t capacity)
 {
@@ -50,8 +72,65 @@ static void print_utf16(const char *label, const uint16_t *text, size_t capacity
     fputc('\n', stderr);
 }
 
+static void *xplat_method(const char *name, int parameter_count)
+{
+    void *xplat = mono_class_from_name(mono_image_loaded("System.Windows.Forms"), "System.Windows.Forms", "XplatUI");
+    return mono_class_get_method_from_name(xplat, name, parameter_count);
+}
+
+/* Asked at exit whether to wait for the gesture thread: never, like a background thread. */
+static int never(void *thread)
+{
+    (void)thread;
+    return 0;
+}
+
+static void *read_gestures(void *unused)
+{
+    static const struct { const char *word; int32_t event, inside; } gestures[] = {
+        { "hover", 0x406, 1 }, { "leave", 0x407, 0 }, { "click", 0x202, 1 }, { "menu", 0x7B, 1 } };
+    mono_thread_set_manage_callback(mono_thread_attach(mono_get_root_domain()), never);
+    void *post = xplat_method("PostMessage", 4), *move = xplat_method("SetCursorPos", 3);
+    char line[64], c;
+    size_t length = 0;
+    for (;;) {
+        void *stack, *cookie = mono_threads_enter_gc_safe_region(&stack);
+        ssize_t count = read(0, &c, 1);
+        mono_threads_exit_gc_safe_region(cookie, &stack);
+        if (count <= 0) return unused;
+        if (c != '\n') {
+            if (length < sizeof line - 1) line[length++] = c;
+            continue;
+        }
+        line[length] = 0;
+        length = 0;
+        size_t i = 0;
+        while (i < 4 && strcmp(line, gestures[i].word)) i++;
+        if (i == 4) {
+            fputs("[tray] type hover, leave, click or menu\n", stderr);
+            continue;
+        }
+        intptr_t none = 0;
+        int32_t x = (icon_square.left + icon_square.right) / 2, y = (icon_square.top + icon_square.bottom) / 2;
+        if (!gestures[i].inside) x = 640, y = 512;
+        void *to[] = { &none, &x, &y };
+        mono_runtime_invoke(move, 0, to, 0);
+        intptr_t w_param = x | y << 16, l_param = gestures[i].event | icon_id << 16;
+        int32_t message = (int32_t)icon_message;
+        void *parameters[] = { &icon_window, &message, &w_param, &l_param };
+        mono_runtime_invoke(post, 0, parameters, 0);
+    }
+}
+
 int Shell_NotifyIconW(uint32_t message, notify_icon_data *data)
 {
+    if (message == NIM_ADD && (data->flags & NIF_MESSAGE) && !icon_window) {
+        icon_window = data->window;
+        icon_id = data->id;
+        icon_message = data->callback_message;
+        pthread_t thread;
+        pthread_create(&thread, 0, read_gestures, 0);
+    }
     if ((message == NIM_ADD || message == NIM_MODIFY) && (data->flags & NIF_TIP) && memcmp(last_tip, data->tip, sizeof last_tip)) {
         memcpy(last_tip, data->tip, sizeof last_tip);
         print_utf16("[tray] tooltip:\n", data->tip, 128);
@@ -67,6 +146,6 @@ int Shell_NotifyIconW(uint32_t message, notify_icon_data *data)
 int32_t Shell_NotifyIconGetRect(const notify_icon_identifier *identifier, rect *bounds)
 {
     (void)identifier;
-    *bounds = (rect){ 1240, 984, 1264, 1008 };
+    *bounds = icon_square;
     return 0;
 }
