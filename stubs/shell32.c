@@ -13,10 +13,10 @@
  * built on Windows.
  */
 #include <pthread.h>
-#include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 #include <unistd.h>
+#include "xplat.h"
 
 enum { NIM_ADD = 0, NIM_MODIFY = 1, NIF_MESSAGE = 0x01, NIF_TIP = 0x04, NIF_INFO = 0x10 };
 
@@ -41,16 +41,11 @@ typedef struct {
 typedef struct { uint32_t size; void *window; uint32_t id; guid item; } notify_icon_identifier;
 typedef struct { int32_t left, top, right, bottom; } rect;
 
-typedef struct mono_object mono_object;
 extern void *mono_get_root_domain(void);
 extern void *mono_thread_attach(void *domain);
 extern void mono_thread_set_manage_callback(void *thread, int (*wait_for_it)(void *thread));
 extern void *mono_threads_enter_gc_safe_region(void **stack);
 extern void mono_threads_exit_gc_safe_region(void *cookie, void **stack);
-extern void *mono_image_loaded(const char *name);
-extern void *mono_class_from_name(void *image, const char *name_space, const char *name);
-extern void *mono_class_get_method_from_name(void *klass, const char *name, int parameter_count);
-extern mono_object *mono_runtime_invoke(void *method, void *target, void **parameters, mono_object **exception);
 
 static const rect icon_square = { 1240, 984, 1264, 1008 };
 static uint16_t last_tip[128];
@@ -72,12 +67,6 @@ static void print_utf16(const char *label, const uint16_t *text, size_t capacity
     fputc('\n', stderr);
 }
 
-static void *xplat_method(const char *name, int parameter_count)
-{
-    void *xplat = mono_class_from_name(mono_image_loaded("System.Windows.Forms"), "System.Windows.Forms", "XplatUI");
-    return mono_class_get_method_from_name(xplat, name, parameter_count);
-}
-
 /* Asked at exit whether to wait for the gesture thread: never, like a background thread. */
 static int never(void *thread)
 {
@@ -89,6 +78,7 @@ static void *read_gestures(void *unused)
 {
     static const struct { const char *word; int32_t event, inside; } gestures[] = {
         { "hover", 0x406, 1 }, { "leave", 0x407, 0 }, { "click", 0x202, 1 }, { "menu", 0x7B, 1 } };
+    const size_t count_of_gestures = sizeof gestures / sizeof *gestures;
     mono_thread_set_manage_callback(mono_thread_attach(mono_get_root_domain()), never);
     void *post = xplat_method("PostMessage", 4), *move = xplat_method("SetCursorPos", 3);
     char line[64], c;
@@ -105,8 +95,8 @@ static void *read_gestures(void *unused)
         line[length] = 0;
         length = 0;
         size_t i = 0;
-        while (i < 4 && strcmp(line, gestures[i].word)) i++;
-        if (i == 4) {
+        while (i < count_of_gestures && strcmp(line, gestures[i].word)) i++;
+        if (i == count_of_gestures) {
             fputs("[tray] type hover, leave, click or menu\n", stderr);
             continue;
         }

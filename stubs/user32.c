@@ -1,28 +1,18 @@
 /*
  * Stand-in for Windows' user32.dll on Linux: the functions the program imports. SendMessageW hands
  * the message to the window at once, as Windows does, through Mono's own Windows Forms
- * (System.Windows.Forms.XplatUI.SendMessage), reached with the embedding API that the mono program
- * exports. SetForegroundWindow has no foreground to change here and reports success. Built as
- * libuser32.so beside the program (Mono finds it there for user32.dll); never built on Windows.
+ * (System.Windows.Forms.XplatUI.SendMessage), reached through xplat.h. SetForegroundWindow has no
+ * foreground to change here and reports success. Built as libuser32.so beside the program (Mono
+ * finds it there for user32.dll); never built on Windows.
  */
-#include <stdint.h>
+#include "xplat.h"
 
-typedef struct mono_object mono_object;
-extern void *mono_image_loaded(const char *name);
-extern void *mono_class_from_name(void *image, const char *name_space, const char *name);
-extern void *mono_class_get_method_from_name(void *klass, const char *name, int parameter_count);
-extern mono_object *mono_runtime_invoke(void *method, void *target, void **parameters, mono_object **exception);
 extern void *mono_object_unbox(mono_object *object);
 
 intptr_t SendMessageW(intptr_t window, uint32_t message, intptr_t w_param, intptr_t l_param)
 {
     static void *send;
-    if (!send) {
-        void *image = mono_image_loaded("System.Windows.Forms");
-        void *xplat = image ? mono_class_from_name(image, "System.Windows.Forms", "XplatUI") : 0;
-        send = xplat ? mono_class_get_method_from_name(xplat, "SendMessage", 4) : 0;
-        if (!send) return 0;
-    }
+    if (!send && !(send = xplat_method("SendMessage", 4))) return 0;
     int32_t msg = (int32_t)message;
     void *parameters[] = { &window, &msg, &w_param, &l_param };
     mono_object *exception = 0;
