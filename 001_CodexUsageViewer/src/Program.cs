@@ -36,9 +36,10 @@ static class PreviewRenderer
         Assert(form.Descendants().OfType<Label>().Any(label => label.Text == "75 %"), "Missing weekly data hid five-hour data.");
         RenderForm(form, Path.Combine(outputDirectory, "weekly-unavailable.png"));
         // Moving the clock two hours ahead puts it exactly on the five-hour reset time. The check
-        // then requires every percent label, weekly included, to fall back to "-- %".
+        // then requires the five-hour label to fall back to "-- %" and the weekly one to keep 60 %.
         form.UpdateUsage(snapshot, null, null, false, now.AddHours(2));
-        Assert(!form.Descendants().OfType<Label>().Any(label => label.Text.EndsWith(" %") && label.Text != "-- %"), "Expired data remained visible.");
+        Assert(!form.Descendants().OfType<Label>().Any(label => label.Text.EndsWith(" %") && label.Text is not "-- %" and not "60 %")
+            && form.Descendants().OfType<Label>().Any(label => label.Text == "60 %"), "Five-hour expiry hid valid weekly data or kept expired data.");
         var settings = new AppSettings { Theme = ThemeMode.Light };
         using var settingsForm = new SettingsForm(settings, null);
         RenderForm(settingsForm, Path.Combine(outputDirectory, "settings.png"));

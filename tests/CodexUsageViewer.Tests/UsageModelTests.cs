@@ -31,11 +31,10 @@ public sealed class UsageModelTests
     }
 
     [Fact]
-    public void WindowIsStaleAtItsResetOrTenMinutesAfterItWasObserved()
+    public void WindowIsStaleFromItsResetOnHoweverLongAgoItWasObserved()
     {
         var window = new UsageWindow(25, Now.AddDays(5), Now);
-        Assert.True(window.IsFresh(Now.AddMinutes(10)));
-        Assert.False(window.IsFresh(Now.AddMinutes(10).AddSeconds(1)));
+        Assert.True(window.IsFresh(Now.AddHours(2)));
         Assert.False((window with { ResetsAt = Now }).IsFresh(Now));
     }
 }
