@@ -97,8 +97,8 @@ static class PreviewRenderer
 
     public static void CheckTrayLifecycle(string outputDirectory)
     {
-        var reminders = new System.Collections.Generic.List<ResetNotification>();
-        using var context = new TrayApplicationContext(true, true, reminders.Add);
+        var notifications = new List<ResetNotification>();
+        using var context = new TrayApplicationContext(true, true, notifications.Add);
         using var timer = new System.Windows.Forms.Timer { Interval = 400 };
         Exception? failure = null;
         var ticks = 0;
@@ -123,7 +123,7 @@ static class PreviewRenderer
                     Assert(form.BackColor == ThemePalette.DarkPalette.Background, "Tray details did not switch theme.");
                     context.VerifyTrayPresentation(outputDirectory);
                     context.VerifyCompactWindow(outputDirectory);
-                    context.VerifyResetNotifications(reminders, outputDirectory);
+                    context.VerifyResetNotifications(notifications, outputDirectory);
                     form.Close();
                 }
                 if (ticks == 7)

@@ -19,8 +19,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly NativeTrayIcon _tray;
     private readonly UsagePopupForm _popup = new(verification: false);
     private readonly ContextMenuStrip _menu = new();
-    private readonly ToolStripMenuItem _summary = new() { Enabled = false };
-    private readonly ToolStripMenuItem _reset = new() { Enabled = false };
+    private readonly ToolStripMenuItem _fiveHourSummary = new() { Enabled = false };
+    private readonly ToolStripMenuItem _fiveHourReset = new() { Enabled = false };
     private readonly ToolStripMenuItem _weeklySummary = new() { Enabled = false };
     private readonly ToolStripMenuItem _weeklyReset = new() { Enabled = false };
     private readonly ToolStripMenuItem _refreshMenu;
@@ -57,8 +57,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _source = CreateSource();
         _refreshMenu = new ToolStripMenuItem("今すぐ更新", null, (_, _) => BeginRefresh());
         _menu.Items.AddRange([
-            _summary,
-            _reset,
+            _fiveHourSummary,
+            _fiveHourReset,
             new ToolStripSeparator(),
             _weeklySummary,
             _weeklyReset,
@@ -187,8 +187,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
             _iconKey = key;
         }
 
-        _summary.Text = presentation.FiveHourSummary;
-        _reset.Text = presentation.FiveHourReset;
+        _fiveHourSummary.Text = presentation.FiveHourSummary;
+        _fiveHourReset.Text = presentation.FiveHourReset;
         _weeklySummary.Text = presentation.WeeklySummary;
         _weeklyReset.Text = presentation.WeeklyReset;
         _tray.Text = presentation.ToolTip;
