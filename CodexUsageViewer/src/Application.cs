@@ -432,9 +432,9 @@ namespace CodexUsageViewer
         public static Color Foreground(int? remaining) => remaining switch
         {
             null => Color.FromArgb(200, 210, 223),
-            <= 10 => Color.FromArgb(255, 145, 145),
-            <= 20 => Color.FromArgb(255, 215, 116),
-            _ => Color.FromArgb(126, 237, 191),
+            <= 10 => ThemePalette.DarkPalette.Red,
+            <= 20 => ThemePalette.DarkPalette.Amber,
+            _ => ThemePalette.DarkPalette.Green,
         };
 
         /// <summary>

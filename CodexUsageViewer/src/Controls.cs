@@ -25,7 +25,7 @@ internal sealed class ThemeComboBox : ComboBox
         e.Graphics.Clear(BackColor);
 
         // Backgrounds with brightness below 0.5 are treated as dark.
-        using var border = new Pen(BackColor.GetBrightness() < .5f ? Color.FromArgb(73, 90, 112) : Color.FromArgb(198, 208, 220));
+        using var border = new Pen(BackColor.GetBrightness() < .5f ? ThemePalette.DarkPalette.Border : ThemePalette.Light.Border);
         e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
         TextRenderer.DrawText(
             e.Graphics,

@@ -70,7 +70,7 @@ static class PreviewRenderer
         // ends at 600 of 640.
         using var icons = new Bitmap(640, 230);
         using var graphics = Graphics.FromImage(icons);
-        graphics.Clear(Color.FromArgb(247, 249, 252));
+        graphics.Clear(ThemePalette.Light.Background);
         using var taskbarBrush = new SolidBrush(Color.FromArgb(24, 24, 24));
         graphics.FillRectangle(taskbarBrush, 0, 115, 640, 115);
         // This covers full, empty and unknown values; null is drawn as "--".
