@@ -80,7 +80,7 @@ internal class ThemedForm : Form
             return Microsoft.Win32.Registry.GetValue(
                 @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize",
                 "AppsUseLightTheme",
-                1) is int lightValue && lightValue == 0;
+                1) is 0;
         }
         catch (Exception exception) when (exception is System.Security.SecurityException
             or UnauthorizedAccessException or IOException)
