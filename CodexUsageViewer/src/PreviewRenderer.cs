@@ -322,7 +322,7 @@ static class PreviewRenderer
     /// This is a recursive pre-order walk, so it reaches controls nested in containers, such as the
     /// editor inside a themed border.
     /// </summary>
-    static IEnumerable<Control> Descendants(this Control control) => control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(child.Descendants()));
+    internal static IEnumerable<Control> Descendants(this Control control) => control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(child.Descendants()));
     /// <summary>
     /// Showing creates handles and layout, and Update paints pending regions before capture. Hiding
     /// afterwards lets the same form be shown and captured again.

@@ -49,8 +49,7 @@ public sealed class SettingsTests : IDisposable
     {
         using var form = new SettingsForm(new AppSettings(), SettingsFile);
         form.Show();
-        static IEnumerable<Control> Descendants(Control control) => control.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
-        Descendants(form).OfType<TextBox>().Single(box => box.AccessibleName == "自動更新の間隔（秒）").Text = "301";
+        form.Descendants().OfType<TextBox>().Single(box => box.AccessibleName == "自動更新の間隔（秒）").Text = "301";
         // The warning box is modal; a timer closes it as a user would.
         using var closer = new System.Windows.Forms.Timer { Interval = 200 };
         var warned = false;
