@@ -121,16 +121,16 @@ internal sealed class NativeTrayIcon : IDisposable
     {
         switch (code)
         {
-            case 0x406: // NIN_POPUPOPEN
+            case TrayApplicationContext.NinPopupOpen:
                 PopupOpening?.Invoke(this, EventArgs.Empty);
                 break;
-            case 0x407: // NIN_POPUPCLOSE
+            case TrayApplicationContext.NinPopupClose:
                 PopupClosing?.Invoke(this, EventArgs.Empty);
                 break;
-            case 0x202: // WM_LBUTTONUP
+            case TrayApplicationContext.WmLButtonUp:
                 MouseClick?.Invoke(this, new MouseEventArgs(MouseButtons.Left, 1, Cursor.Position.X, Cursor.Position.Y, 0));
                 break;
-            case 0x7B: // WM_CONTEXTMENU
+            case TrayApplicationContext.WmContextMenu:
                 if (ContextMenuStrip is null) break;
                 // The menu closes on a click elsewhere only when its owner is the foreground window.
                 SetForegroundWindow(_window.Handle);

@@ -6,13 +6,13 @@ namespace CodexUsageViewer;
 internal sealed class TrayApplicationContext : ApplicationContext
 {
     /// <summary>
-    /// Shell tray-icon callback codes, used only by the Verify methods to simulate hover,
-    /// left-click and right-click.
+    /// Shell tray-icon callback codes, which NativeTrayIcon dispatches and the Verify methods send
+    /// to simulate hover, left-click and right-click.
     /// </summary>
-    private const int NinPopupOpen = 0x406;
-    private const int NinPopupClose = 0x407;
-    private const int WmLButtonUp = 0x202;
-    private const int WmContextMenu = 0x7B;
+    internal const int NinPopupOpen = 0x406;
+    internal const int NinPopupClose = 0x407;
+    internal const int WmLButtonUp = 0x202;
+    internal const int WmContextMenu = 0x7B;
 
     private readonly bool _demo;
     private readonly Control _uiAnchor = new();
